@@ -112,6 +112,18 @@ public static class TestGame
             ExceptionDispatchInfo.Capture(error).Throw();
     }
 
+    /// <summary>
+    /// Writes a PNG whose pixels the function gives; call it on the graphics thread.
+    /// </summary>
+    public static void SavePng(string path, int width, int height, Func<int, int, Color> pixel)
+    {
+        var texture = new Microsoft.Xna.Framework.Graphics.Texture2D(Globals.GraphicsDevice, width, height);
+        texture.SetData(Enumerable.Range(0, width * height).Select(i => pixel(i % width, i / width)).ToArray());
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var file = File.Create(path);
+        texture.SaveAsPng(file, width, height);
+    }
+
     private static bool Start()
     {
         Console.SetOut(TextWriter.Synchronized(Log));

@@ -12,7 +12,6 @@ public static class BuildingsSController
     {
         ServerGameState.Inventories.Add(message.NewId, new SharedInventoryModel
         {
-            Id = message.NewId,
             NameId = message.NameId,
             InventoryType = message.InventoryType,
             FilteredItemFlags = message.FilteredItemFlags,

@@ -13,8 +13,7 @@ public sealed class ItemData
 public enum ItemFlag
 {
     None = 0,
-    Food = 1,
-    Material = 2
+    Food = 1
 }
 
 public enum InventoryType
@@ -32,7 +31,6 @@ public sealed class InventorySlot
 
 public sealed class SharedInventoryModel
 {
-    public Guid Id { get; set; }
     public string? NameId { get; set; }
     public InventoryType InventoryType { get; set; }
     public ItemFlag FilteredItemFlags { get; set; }

@@ -249,6 +249,7 @@ public static class RomesteadContent
         SetInternalDay(instance, StandardLastDayStateKey, day, true);
         // A building with no stored creation day is treated as created today, which gives age 0,
         // so its first output waits for FirstDayDelay.
+        SetInternalDay(instance, StandardCreatedDayStateKey, day, false);
         var createdDay = GetInternalDay(instance, StandardCreatedDayStateKey, day);
         var productions = registration.Options.Productions;
         for (var i = 0; registration.Options.ProductionMode == StandardBuildingProductionMode.AutomaticDaily && i < productions.Count; i++)

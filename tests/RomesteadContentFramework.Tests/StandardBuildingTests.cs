@@ -3,6 +3,7 @@ using CandideServer.Data.DataObjects.Buildings;
 using CandideServer.Data.DataObjects.Jobs;
 using CandideServer.Models.Buildings;
 using CandideServer.Models.WorkOrders;
+using CandideServer.ServerControllers;
 using CandideServer.ServerSystems;
 using CandideServer.SimulationModels;
 using CandideServer.Simulations;
@@ -10,6 +11,8 @@ using RomesteadContentFramework.Api;
 using RomesteadContentFramework.Runtime;
 using Shared.Data;
 using Shared.Data.DataModels;
+using Shared.Messages;
+using Shared.Models.Buildings;
 using Shared.Models.Construction;
 using Shared.Models.Conversions;
 using Shared.Models.Items;
@@ -45,6 +48,25 @@ public sealed class StandardBuildingTests : GameTests
         }
 
         Assert.Equal(new[] { 2, 2, 2, 4, 4, 4, 6 }, amounts);
+    }
+
+    [Fact]
+    public void ALoadedBuildingWithNoCreationDayProducesOnceItsDelayHasPassed()
+    {
+        RomesteadContent.Items.Register("test:honey", "Honey", item => item.MaxStackSize = 50);
+        RomesteadContent.Buildings.RegisterStandardType("test:hive", "Hive", options => options.ProduceItemDaily("test:honey", 2));
+        TestGame.RunServerStages();
+        var hive = Place("test:hive", loaded: true);
+        BuildingsSController.CreateBuildingInventory(hive.InstanceModel, new CreateNewInventoryMessage { NewId = Guid.NewGuid(), InventorySize = 4 }, IOInventoryCreationType.Resource);
+
+        var amounts = new List<int>();
+        for (var day = 1; day <= 3; day++)
+        {
+            NewDay();
+            amounts.Add(Amount(hive.InstanceModel.OutputInventoryId));
+        }
+
+        Assert.Equal(new[] { 0, 2, 4 }, amounts);
     }
 
     [Fact]
@@ -175,7 +197,7 @@ public sealed class StandardBuildingTests : GameTests
         Assert.Contains("Standard worker building 'test:sawmill' cannot finish work-order output type 'Research'.", log);
     }
 
-    private static BuildingSimulationModel Place(string buildingTypeId, string? constructionId = null)
+    private static BuildingSimulationModel Place(string buildingTypeId, string? constructionId = null, bool loaded = false)
     {
         var building = new BuildingSimulationModel
         {
@@ -183,7 +205,10 @@ public sealed class StandardBuildingTests : GameTests
         };
         building.Controller = BuildingTypeDataBase.DataMap[buildingTypeId].CreateController!(building);
         ServerGameState.Buildings[building.InstanceModel.Id] = building;
-        building.Controller.OnNewlyCreated();
+        if (loaded)
+            building.Controller.OnLoaded();
+        else
+            building.Controller.OnNewlyCreated();
         return building;
     }
 

@@ -1370,7 +1370,7 @@ public static class RomesteadContent
             if (assemblyName == "mscorlib" || assemblyName == "System.Private.CoreLib")
                 continue;
 
-            var plugin = assembly.GetCustomAttribute<BepInPlugin>();
+            var plugin = assembly.GetTypes().Select(type => type.GetCustomAttribute<BepInPlugin>()).FirstOrDefault(attribute => attribute != null);
             return plugin != null
                 ? new RegistrationSource(plugin.Name, plugin.GUID, assembly.GetName().Name!)
                 : new RegistrationSource(assembly.GetName().Name!, assembly.GetName().Name!, assembly.GetName().Name!);

@@ -113,7 +113,7 @@ public sealed class StandardBuildingTests : GameTests
         var log = TestGame.Logged(well.Controller.OnBuildingRemove);
 
         Assert.Equal(new[] { "created", "loaded", "day " + TimeServerSystem.Day, "upgraded test:well_2 test:well_building_2" }, calls);
-        Assert.Contains("Standard building 'test:well' OnRemoved callback failed: bucket lost Source: RomesteadContentFramework.Tests.", log);
+        Assert.Contains("Standard building 'test:well' OnRemoved callback failed: bucket lost Source: Early test mod.", log);
     }
 
     [Fact]

@@ -11,6 +11,7 @@ public sealed class StartTests : GameTests
     public void LoaderStartsThePluginAndEveryPatchAppliesBeforeTheStages()
     {
         Assert.Contains("Romestead Content Framework initialized.", TestGame.LogText);
+        Assert.Contains("[Early test mod] 注册物品 test:early_item", TestGame.LogText);
         var patchClasses = typeof(RomesteadContentFramework).Assembly.GetTypes()
             .Where(type => type.GetCustomAttributes<HarmonyPatch>().Any()).ToList();
         Assert.Equal(17, patchClasses.Count);

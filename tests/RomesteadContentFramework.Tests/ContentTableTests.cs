@@ -4,6 +4,7 @@ using CandideServer.Data.DataObjects.Jobs;
 using CandideServer.Database;
 using CandideServer.Models.Citizen;
 using CandideServer.Models.WorkOrders;
+using CandideServer.Saving;
 using Microsoft.Xna.Framework;
 using RomesteadContentFramework.Api;
 using Shared.Data;
@@ -149,6 +150,8 @@ public sealed class ContentTableTests : GameTests
         RomesteadContent.Buildings.RegisterConstruction(Construction("test:locked_site"), options => options.UnlockedByDefault = false);
         RomesteadContent.Buildings.RegisterConstruction(Construction("test:late_site"), "Late", null, false);
         RomesteadContent.Buildings.UnlockConstruction("test:late_site");
+        RomesteadContent.Jobs.Register(new JobData { Id = "test:oven_tender", MaxLevelUpgradeSteps = new[] { 5 } }, "Oven tender");
+        RomesteadContent.WorkRecipes.Register(new WorkRecipeModel { Id = "test:bun" }, options => options.UnlockForJob("test:oven_tender"));
         var log = TestGame.Logged(() =>
         {
             RomesteadContent.Buildings.UnlockConstruction("test:missing_site");
@@ -166,6 +169,10 @@ public sealed class ContentTableTests : GameTests
         Assert.Contains("test:late_site", ServerRunState.UnlockedConstructionRecipes);
         Assert.Contains("Cannot unlock missing construction 'test:missing_site'.", log);
         Assert.DoesNotContain("test:missing_site", TestGame.Logged(TestGame.RunServerStages));
+
+        GameSaveManager.LoadGame("save");
+        Assert.Contains("test:bakery_site", ServerRunState.UnlockedConstructionRecipes);
+        Assert.Contains(("test:oven_tender", "test:bun"), ServerRunState.UnlockedWorkRecipes);
     }
 
     [Fact]

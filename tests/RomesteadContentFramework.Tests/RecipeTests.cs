@@ -20,14 +20,15 @@ public sealed class RecipeTests : GameTests
         RomesteadContent.Recipes.Register(Recipe("test:porridge"));
         RomesteadContent.Recipes.Register(Recipe("test:pie"), options => options.UnlockedByDefault = false);
         TestGame.RunServerStages();
-        var stock = Recipe("stock:soup");
-        GameState.ItemRecipes!.Recipes.Add(stock);
-        RomesteadContent.Recipes.RefreshUnlocks();
 
-        var recipes = GameState.ItemRecipes.Recipes;
+        var recipes = GameState.ItemRecipes!.Recipes;
         Assert.Same(ItemRecipeDataBase.GetItemRecipeOrNull("test:porridge"), Assert.Single(recipes, recipe => recipe.Id == "test:porridge"));
         Assert.DoesNotContain(recipes, recipe => recipe.Id == "test:pie");
+        var stock = Recipe("stock:soup");
+        recipes.Add(stock);
+        RomesteadContent.Recipes.RefreshUnlocks();
         Assert.Contains(stock, recipes);
+        Assert.Single(recipes, recipe => recipe.Id == "test:porridge");
     }
 
     [Fact]

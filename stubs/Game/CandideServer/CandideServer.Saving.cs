@@ -6,10 +6,13 @@ namespace CandideServer.Saving;
 public static class GameSaveManager
 {
     /// <summary>
-    /// Load stage 7 of a saved game. The stand-in keeps no saves, so nothing is read.
+    /// Load stage 7 of a saved game: the server gets the save's run state. The stand-in keeps no
+    /// saves, so the loaded run state holds no unlocked construction or work recipes.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void LoadGame(string saveName)
     {
+        ServerRunState.UnlockedConstructionRecipes.Clear();
+        ServerRunState.UnlockedWorkRecipes.Clear();
     }
 }

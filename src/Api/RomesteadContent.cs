@@ -1045,7 +1045,15 @@ public static class RomesteadContent
                 foreach (var icon in icons)
                 {
                     if (AppliedIconIds.Contains(icon.Id))
+                    {
+                        // The replaced icon's textures were made by an earlier pass, so they are released.
+                        if (IconDataBase.IconDataMap.TryGetValue(icon.Id, out var replaced))
+                        {
+                            foreach (var variation in replaced.Variations.Values)
+                                variation.SpriteSheet.Texture.Dispose();
+                        }
                         IconDataBase.IconDataMap.Remove(icon.Id);
+                    }
                 }
 
                 IconDataBase.AddIcons(icons);
@@ -1068,6 +1076,12 @@ public static class RomesteadContent
         AddIconVariation(variations, IconFlag.HotbarItem, registration.Options.Medium, registration.Id, textures, warnedPaths);
         AddIconVariation(variations, IconFlag.SkillsMenuAndNpcRoutines, registration.Options.Large, registration.Id, textures, warnedPaths);
         AddIconVariation(variations, IconFlag.EntityInteractionMenu, registration.Options.Huge, registration.Id, textures, warnedPaths);
+        // A loaded sheet that no variation kept (only scaled copies of it, or none) is released.
+        foreach (var texture in textures.Values)
+        {
+            if (!variations.Values.Any(icon => icon.SpriteSheet.Texture == texture))
+                texture.Dispose();
+        }
         return variations;
     }
 
@@ -2648,6 +2662,7 @@ public static class RomesteadContent
         var lastFrame = options.FirstFrame + options.FrameCount - 1;
         if (options.FirstFrame < 0 || lastFrame >= maximumFrameCount)
         {
+            texture.Dispose();
             LogWarning($"Cannot register VFX '{registration.Id}' because frames {options.FirstFrame}-{lastFrame} are outside '{path}'.");
             return null;
         }

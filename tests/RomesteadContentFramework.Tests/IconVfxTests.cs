@@ -39,6 +39,11 @@ public sealed class IconVfxTests : GameTests
             texture.GetData(pixels);
             for (var i = 0; i < pixels.Length; i++)
                 Assert.Equal(SheetPixel(32 + (i % 24) * 32 / 24, (i / 24) * 32 / 24), pixels[i]);
+
+            // A later registration reruns the pass, which releases the textures of the icons it replaces.
+            RomesteadContent.Icons.RegisterPng("test:later_icon", Sheet);
+            Assert.True(texture.IsDisposed);
+            Assert.False(IconDataBase.IconDataMap["test:sheet_icon"].Variations[IconFlag.HotbarItem].SpriteSheet.Texture.IsDisposed);
         });
     }
 

@@ -7,7 +7,7 @@ using HarmonyLib;
 
 namespace RomesteadContentFramework;
 
-[BepInPlugin("IxtaVex.Romestead.RomesteadContentFramework", "Romestead Content Framework", "1.0.0")]
+[BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
 public sealed class RomesteadContentFramework : BasePlugin
 {
     private Harmony _harmony = null!;
@@ -24,18 +24,18 @@ public sealed class RomesteadContentFramework : BasePlugin
         // logged and the game keeps loading without the framework.
         try
         {
-            _harmony = new Harmony("IxtaVex.Romestead.RomesteadContentFramework");
+            _harmony = new Harmony(PluginInfo.PLUGIN_GUID);
             // Every [HarmonyPatch] class in this assembly is applied here; a patch whose target
             // method cannot be found throws and skips ApplyAll.
             _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             Api.RomesteadContent.ApplyAll();
 
-            Logger.LogInfo($"{"Romestead Content Framework"} initialized.");
+            Logger.LogInfo($"{PluginInfo.PLUGIN_NAME} initialized.");
         }
         catch (Exception ex)
         {
-            Logger.LogError($"{"Romestead Content Framework"} initialization error: {ex.Message}\n{ex.StackTrace}");
+            Logger.LogError($"{PluginInfo.PLUGIN_NAME} initialization error: {ex.Message}\n{ex.StackTrace}");
         }
     }
 }

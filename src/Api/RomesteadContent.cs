@@ -3890,9 +3890,7 @@ public static class RomesteadContent
         public string Name { get; }
         public string Guid { get; }
         public string AssemblyName { get; }
-        public string DisplayName => string.Equals(Name, Guid, StringComparison.Ordinal) || string.IsNullOrWhiteSpace(Guid)
-            ? Name
-            : Name;
+        public string DisplayName => Name;
     }
 
     public sealed class MapContentRegistry

@@ -1795,7 +1795,6 @@ public static class RomesteadContent
         string cdbPath,
         bool databaseAlreadyLoaded)
     {
-        cdbPath = Path.GetFullPath(cdbPath);
         lock (Sync)
         {
             if (sources.ContainsKey(databasePath))

@@ -69,7 +69,8 @@ public static class TestGame
     }
 
     /// <summary>
-    /// Load stages 1 to 4, 6 and 7 of PLAN.md, in order; the client stage runs on the graphics thread.
+    /// The game's load stages in order, from shared data to a new game, less the client stage, which
+    /// RunClientStage runs on the graphics thread.
     /// </summary>
     public static void RunServerStages()
     {
